@@ -199,7 +199,9 @@ namespace BifrostConnect
                 string cleanedJson = StripComments(rawJson);
 
                 try {
-                    var wrapper = JsonConvert.DeserializeObject<ServerListWrapper>(cleanedJson);
+                    // An array cannot be read as the wrapper object, so it goes straight to the
+                    // bare-array attempt instead of throwing past it.
+                    var wrapper = cleanedJson.TrimStart().StartsWith("[") ? null : JsonConvert.DeserializeObject<ServerListWrapper>(cleanedJson);
                     // Formats are tried in order: first an object with a non-empty Servers array,
                     // then a bare array of entries. A parse error in either is logged and falls
                     // through to the line format below.
