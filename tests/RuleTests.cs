@@ -151,7 +151,7 @@ namespace BifrostConnect.Tests
         }
 
         [Fact]
-        public void ReopenShowsFreshCacheWhileRefreshQueriesAgain()
+        public void ReopenShowsFreshCacheWhileRefreshRereadsAndQueriesAgain()
         {
             using var server = StandIn();
             Menu(Server("Cached", server.Port - 1));
@@ -162,8 +162,10 @@ namespace BifrostConnect.Tests
             Run("click Bifrost Connect");
             Assert.StartsWith("Online - 2/8 players", Row("Cached", "Status"));
 
+            WriteServers(Newtonsoft.Json.JsonConvert.SerializeObject(new { Servers = new[] { Server("Cached", server.Port - 1), Server("Added", 70012) } }));
             Run("click Refresh");
             Assert.Equal("Querying...", Row("Cached", "Status"));
+            Assert.Equal("Added", Row("Added", "Name"));
             Until(() => Row("Cached", "Status").StartsWith("Online"), what: "the refreshed status");
         }
 
