@@ -41,7 +41,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -65,12 +64,11 @@ namespace BepInEx.Bootstrap
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
         /// <summary>Stand-in step: a GameObject for the plug-in, its Awake run, its info recorded.</summary>
-        public static PluginInfo LoadPlugin(Type pluginType)
+        public static void LoadPlugin(Type pluginType)
         {
             var info = new PluginInfo { Metadata = pluginType.GetCustomAttribute<BepInPlugin>() };
             PluginInfos[info.Metadata.GUID] = info;
-            info.Instance = (BaseUnityPlugin)new GameObject(info.Metadata.GUID).AddComponent(pluginType);
-            return info;
+            new GameObject(info.Metadata.GUID).AddComponent(pluginType);
         }
     }
 }
@@ -79,14 +77,14 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string _sourceName;
+        public ManualLogSource(string sourceName) { _sourceName = sourceName; }
 
         public void LogInfo(object data) => Write("Info   ", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error  ", data);
 
-        private void Write(string level, object data) => Console.WriteLine($"[{level}:{SourceName}] {data}");
+        private void Write(string level, object data) => Console.WriteLine($"[{level}:{_sourceName}] {data}");
     }
 }
 

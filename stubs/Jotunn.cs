@@ -1,5 +1,5 @@
 // Stand-in for the Jotunn library: its plug-in (for the BepInDependency on Jotunn.Main.ModGuid)
-// and the NetworkCompatibility attribute, which only records its arguments here.
+// and the NetworkCompatibility attribute, which has no effect here.
 using System;
 using BepInEx;
 
@@ -14,20 +14,13 @@ namespace Jotunn
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod }
+    public enum CompatibilityLevel { NotEnforced }
 
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum VersionStrictness { None }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
-        {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
-        }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) { }
     }
 }

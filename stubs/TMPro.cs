@@ -8,7 +8,6 @@ namespace TMPro
     {
         public string text = string.Empty;
         public float fontSize = 16f;
-        public Color color = new Color(1f, 1f, 1f);
     }
 
     public class TextMeshProUGUI : TMP_Text { }

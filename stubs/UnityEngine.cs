@@ -147,8 +147,6 @@ namespace UnityEngine
         internal readonly List<Transform> m_children = new List<Transform>();
 
         public Transform parent { get; private set; }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
@@ -173,18 +171,11 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
-        public Vector2 anchorMin = new Vector2(0.5f, 0.5f);
-        public Vector2 anchorMax = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition;
         public Vector2 sizeDelta;
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled = true;
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         internal bool m_awoken;
         internal bool m_started;
@@ -243,7 +234,7 @@ namespace UnityEngine
         public static void Step()
         {
             foreach (MonoBehaviour mb in Object.s_all.OfType<MonoBehaviour>().ToList()) {
-                if (mb.m_destroyed || !mb.m_awoken || !mb.enabled || !mb.gameObject.activeInHierarchy) continue;
+                if (mb.m_destroyed || !mb.m_awoken || !mb.gameObject.activeInHierarchy) continue;
                 if (!mb.m_started) {
                     mb.m_started = true;
                     mb.Send("Start");
@@ -371,6 +362,5 @@ namespace UnityEngine.EventSystems
         public GameObject currentSelectedGameObject { get; private set; }
 
         private void Awake() { current = this; }
-        public void SetSelectedGameObject(GameObject selected) { currentSelectedGameObject = selected; }
     }
 }

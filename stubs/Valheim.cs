@@ -200,7 +200,7 @@ public static class SaveSystem
 
 public static class FileHelpers
 {
-    public enum FileSource { Legacy, Local, Cloud }
+    public enum FileSource { Legacy, Local }
 }
 
 public static class Utils
@@ -315,7 +315,7 @@ public class ServerOptionsGUI : MonoBehaviour
 
 public static class ZSteamMatchmaking
 {
-    /// <summary>Reads the key=value tags (v, nv, m) and skips bare flags such as CP.</summary>
+    /// <summary>Reads the key=value tags (v, m) and skips bare flags such as CP.</summary>
     public static void DecodeTags(string tags, out string version, out uint networkVersion, out string[] modifiers)
     {
         version = string.Empty;
@@ -324,7 +324,6 @@ public static class ZSteamMatchmaking
         string pairs = string.Join(",", tags.Split(',').Where(t => t.Contains('=')));
         if (!StringUtils.TryDecodeStringAsIDictionary(pairs, out Dictionary<string, string> dict)) return;
         if (dict.TryGetValue("v", out string v)) version = v;
-        if (dict.TryGetValue("nv", out string nv)) uint.TryParse(nv, out networkVersion);
         if (dict.TryGetValue("m", out string m) && StringUtils.TryDecodeStringAsIDictionary(m, out Dictionary<string, string> kvp)) {
             ServerOptionsGUI.TryConvertCompactKVPToModifierKeys(kvp, out modifiers);
         }

@@ -300,7 +300,9 @@ namespace BifrostConnect.UI
             if (index < 0 || index >= _rowServers.Count) {
                 return;
             }
-            _startup = startup ?? _startup;
+            if (startup != null) {
+                _startup = startup;
+            }
             _confirmServer = _rowServers[index];
             _confirmTitle.text = _confirmServer.Name;
             _confirmAddress.text = $"{_confirmServer.IP}:{_confirmServer.Port}";
