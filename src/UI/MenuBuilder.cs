@@ -227,12 +227,11 @@ namespace BifrostConnect.UI
             if (_panel == null) {
                 return;
             }
+            foreach (ServerEntry server in Plugin.ServerList) {
+                ModCompatibilityHelper.UpdateServerModStatus(server);
+            }
             RebuildRows();
             MenuEscapeHandler.ResetSelection();
-            foreach (ServerEntry server in _rowServers) {
-                ModCompatibilityHelper.UpdateServerModStatus(server);
-                UpdateServerRowUI(server);
-            }
             if (IsMenuOpen()) {
                 TriggerBackgroundQueries(false);
             }
