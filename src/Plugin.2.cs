@@ -114,16 +114,15 @@ namespace BifrostConnect
 
         private static void OnConfigFileChanged(object sender, FileSystemEventArgs e)
         {
-            // Simple debounce (avoid double event firing on some file writes)
+            // Our own writes stamp _lastConfigChange first, so their events are ignored here.
             if ((DateTime.Now - _lastConfigChange).TotalSeconds < 2) return;
-            _lastConfigChange = DateTime.Now;
 
             // The watcher fires on a background thread, but reloading swaps
             // static lists while the main-thread menu may be iterating the old
             // ones. Defer to Update() on the main thread.
             Log.LogInfo("Config file changed externally, scheduling reload on main thread...");
-            // A second change inside the debounce window is dropped, not queued, so an edit saved
-            // twice within two seconds reloads only once.
+            // Every outside event schedules a reload, so a later write of the same save is read
+            // again rather than dropped.
             _reloadPending = true;
         }
 
@@ -216,7 +215,9 @@ namespace BifrostConnect
                 // Try JSON deserialization first
                 try
                 {
-                    var parsedList = JsonConvert.DeserializeObject<ServerListWrapper>(cleanedJson);
+                    // An array cannot be read as the wrapper object, so it goes straight to the
+                    // bare-array attempt instead of throwing past it.
+                    var parsedList = cleanedJson.TrimStart().StartsWith("[") ? null : JsonConvert.DeserializeObject<ServerListWrapper>(cleanedJson);
                     // An empty Servers array counts as a failure and falls through to the
                     // bare-array attempt and then the line parser.
                     if (parsedList != null && parsedList.Servers != null && parsedList.Servers.Count > 0)

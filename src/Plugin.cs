@@ -41,8 +41,8 @@ namespace BifrostConnect
         /// </summary>
         private static volatile bool _reloadPending;
         /// <summary>
-        /// Shared debounce stamp. The watcher handler and both file writers set it, and any watcher
-        /// event within two seconds of it is dropped.
+        /// Debounce stamp of our own writes. Both file writers set it, and any watcher event within
+        /// two seconds of it is dropped.
         /// </summary>
         private static System.DateTime _lastConfigChange = System.DateTime.MinValue;
 
@@ -106,11 +106,12 @@ namespace BifrostConnect
 
         private static void OnConfigFileChanged(object sender, System.IO.FileSystemEventArgs e)
         {
-            // WHY: Debounce - multiple FileSystemWatcher events often fire for a single save.
+            // WHY: Our own writes stamp _lastConfigChange first, so their events are ignored here.
+            // Every outside event schedules a reload: the events of one save fold into the next
+            // frame's reload, and a later write is read again rather than dropped.
             if ((System.DateTime.Now - _lastConfigChange).TotalSeconds < 2) {
                 return;
             }
-            _lastConfigChange = System.DateTime.Now;
             Log.LogInfo("Config file changed externally, scheduling reload on main thread...");
             _reloadPending = true;
         }

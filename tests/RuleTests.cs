@@ -86,6 +86,27 @@ namespace BifrostConnect.Tests
         }
 
         [Fact]
+        public async Task LateReplyFromAnotherPortLeavesTheAnsweredStatus()
+        {
+            Menu();
+            using var late = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+            int port = ((System.Net.IPEndPoint)late.Client.LocalEndPoint).Port;
+            using var server = StandIn(port + 1);
+            ServerEntry entry = Server("Late", port);
+            var asked = late.ReceiveAsync();
+
+            await ServerQuery.QueryServerAsync(entry);
+            // The game port answers only after port+1 has: 7 of 9 players on map "Late".
+            byte[] reply = { 0xFF, 0xFF, 0xFF, 0xFF, 0x49, 17, 0, (byte)'L', 0, 0, 0, 0, 0, 7, 9 };
+            await late.SendAsync(reply, reply.Length, (await asked).RemoteEndPoint);
+            await Task.Delay(500);
+
+            ServerEntry cached = Server("Late", port);
+            Assert.True(ServerQuery.ApplyCachedStatus(cached, out _));
+            Assert.Equal((2, "Mistlands", 2, "Mistlands"), (entry.CurrentPlayers, entry.MapName, cached.CurrentPlayers, cached.MapName));
+        }
+
+        [Fact]
         public async Task ExplicitQueryPortIsTheOnlyPortTriedThenPingAnswers()
         {
             Menu();

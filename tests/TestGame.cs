@@ -46,7 +46,7 @@ namespace BifrostConnect.Tests
         public static ServerEntry Server(string name, int port, int queryPort = 0) =>
             new ServerEntry { Name = name, IP = "127.0.0.1", Port = port, QueryPort = queryPort };
 
-        public static DedicatedServerStandIn StandIn() => new DedicatedServerStandIn(0) {
+        public static DedicatedServerStandIn StandIn(int port = 0) => new DedicatedServerStandIn(port) {
             Name = "Test World", Map = "Mistlands", Players = 2, MaxPlayers = 8,
             Modifiers = { ["combat"] = "hard", ["raids"] = "none" },
         };

@@ -188,26 +188,24 @@ namespace BifrostConnect.Network
                                 var pingResult = await pingTask;
                                 if (pingResult.Success)
                                 {
+                                        // A ping carries no player count; an earlier one is not
+                                        // shown as current.
                                         server.IsOnline = true;
+                                        server.HasPlayerCount = false;
                                         server.PingMs = pingResult.RoundTripTimeMs;
                                         Plugin.Log.LogInfo(
                                             $"BifrostConnect: Server '{server.Name}' ({server.IP}:{server.Port}) responded to Ping ({server.PingMs}ms) - Host Online.");
                                 }
                                 else
                                 {
-                                        // IsOnline can only be true here if the entry already held
-                                        // it before this probe, e.g. from ApplyCachedStatus; that
-                                        // online state is kept.
-                                        if (!server.IsOnline)
-                                        {
-                                                MarkOffline(server);
-                                                // ICMP may simply be blocked on the host. If we are not signed in to
-                                                // PlayFab, flag this verdict as uncertain rather than asserting the
-                                                // server is certainly down.
-                                                server.StatusUncertain = !IsPlayFabLoggedIn();
-                                        }
-                                        // Else: Server is already marked Online, and UDP/ICMP packets are being
-                                        // blocked or dropped on the network.
+                                        // An online state from an earlier probe is not kept: with no
+                                        // answer at all the server is marked offline, and the cache
+                                        // written after this replaces the earlier online entry.
+                                        MarkOffline(server);
+                                        // ICMP may simply be blocked on the host. If we are not signed in to
+                                        // PlayFab, flag this verdict as uncertain rather than asserting the
+                                        // server is certainly down.
+                                        server.StatusUncertain = !IsPlayFabLoggedIn();
                                 }
                         }
                         catch (Exception ex)

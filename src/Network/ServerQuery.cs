@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
 using BifrostConnect.Helpers;
@@ -209,22 +210,26 @@ namespace BifrostConnect.Network
                 // else try port, port+1 (query port often game port + 1), and port - 1
                 var pingTask = CheckIcmpPingAsync(targetIp);
                 bool a2sSuccess = false;
+                // Set by the first reply that parses; later replies of this query are not parsed.
+                var answered = new StrongBox<bool>();
 
                 if (server.QueryPort > 0)
                 {
                     // An explicit query port is the only port tried.
-                    a2sSuccess = await TryQueryA2SWithRetriesAsync(targetIp, server.QueryPort, server);
+                    a2sSuccess = await TryQueryA2SWithRetriesAsync(targetIp, server.QueryPort, server, answered);
                 }
                 else
                 {
                     // Run port queries in parallel
                     var portTasks = new System.Collections.Generic.List<Task<bool>>();
                     // For example, game port 2456 tries 2457, 2456 and 2455 concurrently. All
-                    // three parse into the same ServerEntry, and the first success ends the wait.
-                    if (server.Port + 1 <= 65535) portTasks.Add(TryQueryA2SWithRetriesAsync(targetIp, server.Port + 1, server));
-                    if (server.Port <= 65535) portTasks.Add(TryQueryA2SWithRetriesAsync(targetIp, server.Port, server));
+                    // three share one ServerEntry, so only the first reply is parsed into it: a
+                    // later one cannot mix into it or change it after caching. The first success
+                    // ends the wait.
+                    if (server.Port + 1 <= 65535) portTasks.Add(TryQueryA2SWithRetriesAsync(targetIp, server.Port + 1, server, answered));
+                    if (server.Port <= 65535) portTasks.Add(TryQueryA2SWithRetriesAsync(targetIp, server.Port, server, answered));
                     // With port 1, no lower neighbour is tried.
-                    if (server.Port - 1 > 0) portTasks.Add(TryQueryA2SWithRetriesAsync(targetIp, server.Port - 1, server));
+                    if (server.Port - 1 > 0) portTasks.Add(TryQueryA2SWithRetriesAsync(targetIp, server.Port - 1, server, answered));
 
                     while (portTasks.Count > 0)
                     {
@@ -251,9 +256,10 @@ namespace BifrostConnect.Network
                 var pingRes = await pingTask;
                 if (pingRes.success)
                 {
-                    // A ping shows only that the host answers; player count, version and map keep
-                    // whatever values they already had.
+                    // A ping shows only that the host answers; version and map keep whatever values
+                    // they already had, and an earlier player count is no longer shown as current.
                     server.IsOnline = true;
+                    server.HasPlayerCount = false;
                     server.PingMs = pingRes.latency;
                     server.StatusUncertain = false;
                     Plugin.Log.LogInfo($"BifrostConnect: Server '{server.Name}' ({server.IP}:{server.Port}) responded to Ping ({server.PingMs}ms) - Host Online.");
@@ -286,12 +292,12 @@ namespace BifrostConnect.Network
             return (false, -1);
         }
 
-        private static async Task<bool> TryQueryA2SWithRetriesAsync(IPAddress ip, int port, ServerEntry server)
+        private static async Task<bool> TryQueryA2SWithRetriesAsync(IPAddress ip, int port, ServerEntry server, StrongBox<bool> answered)
         {
             // Up to two attempts per port, 200 ms apart.
             for (int attempt = 1; attempt <= A2SMaxAttempts; attempt++)
             {
-                bool success = await TryQueryA2SAsync(ip, port, server);
+                bool success = await TryQueryA2SAsync(ip, port, server, answered);
                 if (success) return true;
                 if (attempt < A2SMaxAttempts)
                 {
@@ -301,7 +307,7 @@ namespace BifrostConnect.Network
             return false;
         }
 
-        private static async Task<bool> TryQueryA2SAsync(IPAddress ip, int port, ServerEntry server)
+        private static async Task<bool> TryQueryA2SAsync(IPAddress ip, int port, ServerEntry server, StrongBox<bool> answered)
         {
             Stopwatch sw = Stopwatch.StartNew();
             try
@@ -367,7 +373,12 @@ namespace BifrostConnect.Network
                     {
                         sw.Stop();
                         // The measured time includes the challenge round trip when there is one.
-                        return ParseA2SInfoResponse(server, data, (int)sw.ElapsedMilliseconds);
+                        lock (answered)
+                        {
+                            // Another port of this query answered first; its status stands.
+                            if (answered.Value) return false;
+                            return answered.Value = ParseA2SInfoResponse(server, data, (int)sw.ElapsedMilliseconds);
+                        }
                     }
                 }
                 return false;
