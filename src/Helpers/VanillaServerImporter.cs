@@ -82,18 +82,18 @@ namespace BifrostConnect.Helpers
                         {
                             if (ms.Position >= ms.Length) break;
 
-                            string type2 = reader.ReadString();
+                            string entryType = reader.ReadString();
                             string id = reader.ReadString();
                             string address = reader.ReadString();
                             int port = 2456;
 
                             // Only "Dedicated" entries carry a port field; other types keep the
                             // default 2456 unless the address has its own port.
-                            if (type2 == "Dedicated")
+                            if (entryType == "Dedicated")
                             {
                                 port = reader.ReadInt32();
                             }
-                            else if (type2 == "PlayFab user")
+                            else if (entryType == "PlayFab user")
                             {
                             }
 

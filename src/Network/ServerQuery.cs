@@ -401,7 +401,7 @@ namespace BifrostConnect.Network
                 byte protocol = data[offset++];
 
                 // Server Name (null-terminated string)
-                string _ = ReadNullTerminatedString(data, ref offset);
+                string serverName = ReadNullTerminatedString(data, ref offset);
 
                 // Map Name (null-terminated string)
                 string mapName = ReadNullTerminatedString(data, ref offset);
