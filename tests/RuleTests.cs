@@ -13,7 +13,7 @@ using static BifrostConnect.Tests.TestGame;
 
 namespace BifrostConnect.Tests
 {
-    /// <summary>The rules and error paths that the jobs rest on.</summary>
+    /// <summary>The rules and error paths that the features rest on.</summary>
     public class RuleTests
     {
         [Fact]

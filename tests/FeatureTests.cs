@@ -8,8 +8,8 @@ using static BifrostConnect.Tests.TestGame;
 
 namespace BifrostConnect.Tests
 {
-    /// <summary>One test a job, each through the main menu as the example drives it.</summary>
-    public class JobTests
+    /// <summary>One test a feature, each through the main menu as the example drives it.</summary>
+    public class FeatureTests
     {
         [Fact]
         public void LoadsServerListAndCharacterSettings()
