@@ -322,9 +322,7 @@ namespace BifrostConnect.UI
             }
             try {
                 string password = _passwordField.text ?? string.Empty;
-                if (password != server.Password) {
-                    server.Password = password;
-                }
+                server.Password = password;
                 server.LastPlayedTicks = DateTime.Now.Ticks;
                 Plugin.SaveServerConfig();
 
